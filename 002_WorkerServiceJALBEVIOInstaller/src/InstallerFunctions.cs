@@ -235,7 +235,7 @@ namespace WorkerServiceJALBEVIOInstaller
                 if (updateStatus != null) updateStatus("A instalar o Serviço da Welsalor.");
                 string workerJalbevioPath = Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
-                   "Beldafen\\BeldafenWelsalor\\WorkerServiceJALBEVIO");
+                   "Beldafen", "BeldafenWelsalor", "WorkerServiceJALBEVIO");
                 string workerName = "BeldafenWelsalor";
                 string workerExe = Path.Combine(workerJalbevioPath, "WorkerJalbevioService.exe");
                 string command = "";
@@ -285,8 +285,10 @@ namespace WorkerServiceJALBEVIOInstaller
                 // skipped without an error.
                 command = $"sc query \"{workerName}\"";
                 (exitCode, result) = ExecuteCmdCommandWithExiteCode(command);
-                // This runs after the old service is already stopped and deleted. A missing
+                // The service's files are copied from the WorkerServiceJALBEVIO folder beside the
+                // installer only now that the old service is stopped and deleted. A missing
                 // executable therefore leaves the machine with no service.
+                CopyDirectory(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "WorkerServiceJALBEVIO"), workerJalbevioPath);
                 if (!File.Exists(workerExe))
                 {
                     if (updateStatus != null) updateStatus($"Executável do serviço {workerExe} não encontrado.");

@@ -409,7 +409,7 @@ public static class VerificationFunction
                 process.WaitForExit();
 
                 // Verifica se o driver coincide com um padrão específico
-                bool isInstalled = output.Contains("logo.inf", StringComparison.OrdinalIgnoreCase) || output.Contains("ASK", StringComparison.OrdinalIgnoreCase);
+                bool isInstalled = output.IndexOf("logo.inf", StringComparison.OrdinalIgnoreCase) >= 0 || output.IndexOf("ASK", StringComparison.OrdinalIgnoreCase) >= 0;
                 if (isInstalled)
                 {
                     if (updateStatus != null)
@@ -440,7 +440,7 @@ public static class VerificationFunction
                     process.WaitForExit();
 
                     // Verifica se o driver coincide com um padrão específico
-                    bool isInstalled = output.Contains("ASK", StringComparison.OrdinalIgnoreCase);
+                    bool isInstalled = output.IndexOf("ASK", StringComparison.OrdinalIgnoreCase) >= 0;
                     if (isInstalled)
                     {
                         if (updateStatus != null)
