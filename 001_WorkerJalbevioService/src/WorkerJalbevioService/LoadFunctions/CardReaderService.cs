@@ -5,7 +5,6 @@ namespace WorkerJalbevioService.LoadFunctions
 {
     public class CardReaderService : ICardReaderService
     {
-        private readonly object initLock = new object();
         private bool callbacksSet;
 
         public bool StateOfReader { get; set; }
@@ -15,13 +14,10 @@ namespace WorkerJalbevioService.LoadFunctions
         // The callbacks are handed to the API once, for the whole life of the service
         public void EnsureInitialized(Action<int, string> notifyHandler, Action<IntPtr, IntPtr> logHandler)
         {
-            lock (initLock)
+            if (!callbacksSet)
             {
-                if (!callbacksSet)
-                {
-                    JalbevioAPI.API_SetNotify(notifyHandler, logHandler);
-                    callbacksSet = true;
-                }
+                JalbevioAPI.API_SetNotify(notifyHandler, logHandler);
+                callbacksSet = true;
             }
         }
     }
