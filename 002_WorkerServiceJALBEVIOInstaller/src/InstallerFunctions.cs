@@ -47,7 +47,7 @@ namespace WorkerServiceJALBEVIOInstaller
                 // Process.Start can return null when the shell reuses an existing process, and
                 // WaitForExit would then throw a NullReferenceException. That exception is caught
                 // and reported like any other failure.
-                var process = System.Diagnostics.Process.Start(startInfo);
+                using var process = System.Diagnostics.Process.Start(startInfo);
                 process.WaitForExit();
             }
             catch (Exception ex)
@@ -78,7 +78,7 @@ namespace WorkerServiceJALBEVIOInstaller
                     Arguments = "/install /passive /norestart",
                     UseShellExecute = true
                 };
-                var process = System.Diagnostics.Process.Start(startInfo);
+                using var process = System.Diagnostics.Process.Start(startInfo);
                 process.WaitForExit();
             }
             catch (Exception ex)
@@ -109,7 +109,7 @@ namespace WorkerServiceJALBEVIOInstaller
                     Arguments = "/install /passive /norestart",
                     UseShellExecute = true
                 };
-                var process = System.Diagnostics.Process.Start(startInfo);
+                using var process = System.Diagnostics.Process.Start(startInfo);
                 process.WaitForExit();
             }
             catch (Exception ex)
@@ -141,7 +141,7 @@ namespace WorkerServiceJALBEVIOInstaller
                     Arguments = "/install /passive /norestart",
                     UseShellExecute = true
                 };
-                var process = System.Diagnostics.Process.Start(startInfo);
+                using var process = System.Diagnostics.Process.Start(startInfo);
                 process.WaitForExit();
             }
             catch (Exception ex)
@@ -177,7 +177,7 @@ namespace WorkerServiceJALBEVIOInstaller
                     Arguments = $" /norestart",
                     UseShellExecute = true
                 };
-                var process = System.Diagnostics.Process.Start(startInfo);
+                using var process = System.Diagnostics.Process.Start(startInfo);
                 process.WaitForExit();
             }
             catch (Exception ex)
@@ -214,7 +214,7 @@ namespace WorkerServiceJALBEVIOInstaller
                     FileName = fullInstallerPath,
                     UseShellExecute = true
                 };
-                var process = System.Diagnostics.Process.Start(startInfo);
+                using var process = System.Diagnostics.Process.Start(startInfo);
                 process.WaitForExit();
             }
             catch (Exception ex)
@@ -281,8 +281,8 @@ namespace WorkerServiceJALBEVIOInstaller
                 }
                 // The exit code is needed here because 1060 means the service no longer exists.
                 // Only in that case, or when the output says FAILED, is the service created. If
-                // the service still exists because the delete was pending, creation and start are
-                // skipped without an error.
+                // the service still exists because it is stop-pending or its delete is pending,
+                // the install fails.
                 command = $"sc query \"{workerName}\"";
                 (exitCode, result) = ExecuteCmdCommandWithExiteCode(command);
                 // The service's files are copied from the WorkerServiceJALBEVIO folder beside the
@@ -317,6 +317,11 @@ namespace WorkerServiceJALBEVIOInstaller
                         if (updateStatus != null) updateStatus("Falha ao iniciar o serviço ou o serviço está pendente.");
                         throw new Exception($"Falha ao iniciar o serviço. {command}");
                     }
+                }
+                else
+                {
+                    if (updateStatus != null) updateStatus($"O serviço {workerName} ainda existe e está pendente.");
+                    throw new Exception($"O serviço {workerName} ainda existe e está pendente.");
                 }
             }
             catch (Exception ex)

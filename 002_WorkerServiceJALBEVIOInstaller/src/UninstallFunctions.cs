@@ -26,8 +26,8 @@ namespace WorkerServiceJALBEVIOInstaller
                 command = $"sc query \"{workerName}\"";
                 result = InstallerFunctions.ExecuteCmdCommand(command);
 
-                // Retries at most 5 times at 1 s intervals. A service still in STOP_PENDING after
-                // that does not raise an error and goes on to the delete check.
+                // Retries at most 5 times at 1 s intervals. A service still in STOP_PENDING or
+                // RUNNING after that raises an error.
                 while (attempt < maxAttempts && (result.Contains("STOP_PENDING") || result.Contains("RUNNING")))
                 {
                     if (updateStatus != null) updateStatus("A parar o Serviço.");
@@ -40,7 +40,7 @@ namespace WorkerServiceJALBEVIOInstaller
                     result = InstallerFunctions.ExecuteCmdCommand(command);
                 }
 
-                if (result.Contains("RUNNING"))
+                if (result.Contains("RUNNING") || result.Contains("STOP_PENDING"))
                 {
                     if (updateStatus != null) updateStatus($"Não foi possível parar o serviço {workerName} após {maxAttempts} tentativas.");
                     throw new Exception($"Não foi possível parar o serviço {workerName} após {maxAttempts} tentativas.");

@@ -552,9 +552,8 @@ public static class VerificationFunction
                 string[] lines = output.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
                 foreach (var line in lines)
                 {
-                    // The default "wmic qfe list" output has a column header containing
-                    // "InstalledOn", not "Installed On", so data lines rarely satisfy this test.
-                    if (line.Contains("KB") && line.Contains("Installed On"))
+                    // Every data line names its KB; the header line holds none.
+                    if (line.Contains("KB"))
                     {
                         // The last whitespace-separated field is taken as the date; parsing
                         // follows the current culture, so "6/9/2015" can mean June or September.

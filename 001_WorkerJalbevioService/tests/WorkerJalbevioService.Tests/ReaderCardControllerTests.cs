@@ -1,10 +1,15 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.AspNetCore.TestHost;
+using Microsoft.Extensions.DependencyInjection;
+using system.JALBEVIOKernel;
 using WorkerJalbevioService.Dtos.ReaderDto;
+using WorkerJalbevioService.LoadFunctions;
 using Xunit;
 using Xunit.Abstractions;
 using Xunit.Sdk;
@@ -20,13 +25,29 @@ namespace WorkerJalbevioService.Tests
         }
     }
 
+    // No reader is attached: init answers with an empty reply
+    public class AbsentReaderService : ICardReaderService, iwrapperJalbevioAPI
+    {
+        public int InitCalls;
+        public bool StateOfReader { get; set; }
+        public iwrapperJalbevioAPI JalbevioAPI => this;
+        public void EnsureInitialized(Action<int, string> notifyHandler, Action<IntPtr, IntPtr> logHandler) { }
+        public void API_SetNotify(Action<int, string> notifyHandler, Action<IntPtr, IntPtr> logHandler) { }
+        public int API_ReaderInit(string readerType, string portName, ref string reply) { InitCalls++; return -1; }
+        public int API_SetCommand(string xml, ref string reply) => 0;
+        public int API_CardDump(uint port, ref string reply) => 0;
+        public int API_Exectute() => 0;
+    }
+
     [TestCaseOrderer("WorkerJalbevioService.Tests.ByNameOrderer", "WorkerJalbevioService.Tests")]
     public class ReaderCardControllerTests : IClassFixture<WebApplicationFactory<Program>>
     {
+        private readonly WebApplicationFactory<Program> factory;
         private readonly HttpClient client;
 
         public ReaderCardControllerTests(WebApplicationFactory<Program> factory)
         {
+            this.factory = factory;
             client = factory.CreateClient();
         }
 
@@ -78,6 +99,22 @@ namespace WorkerJalbevioService.Tests
             Assert.True(first.Success);
             Assert.False(string.IsNullOrEmpty(first.PosKey));
             Assert.NotEqual(first.PosKey, other.PosKey);
+        }
+
+        [Fact]
+        public async Task SetCommand_WithNoReader_FailsAndTriesInitAgain()
+        {
+            AbsentReaderService absent = new AbsentReaderService();
+            HttpClient noReader = factory.WithWebHostBuilder(builder => builder.ConfigureTestServices(services => services.AddSingleton<ICardReaderService>(absent))).CreateClient();
+
+            foreach (int attempt in new[] { 1, 2 })
+            {
+                HttpResponseMessage response = await noReader.PostAsJsonAsync("/SetCommand", new SetCommandRequest { PosId = 7, CompanyId = 3 });
+                SetCommandResponse set = await response.Content.ReadFromJsonAsync<SetCommandResponse>();
+                Assert.False(set.Success);
+                Assert.Equal("Reader initialization failed.", set.ErrorMessage);
+                Assert.Equal(attempt, absent.InitCalls);
+            }
         }
     }
 }

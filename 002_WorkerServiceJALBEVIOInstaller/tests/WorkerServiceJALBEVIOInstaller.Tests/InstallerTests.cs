@@ -85,6 +85,16 @@ namespace WorkerServiceJALBEVIOInstaller.Tests
         }
 
         [Fact]
+        public void Install_OverAServiceStuckStopPending_Fails()
+        {
+            Directory.CreateDirectory(Path.Combine(stateDirectory, "services"));
+            File.WriteAllText(Path.Combine(stateDirectory, "services", "BeldafenWelsalor"), "binPath=old\nstart=auto\nstate=3  STOP_PENDING\n");
+
+            Assert.Throws<Exception>(() => InstallerFunctions.InstallerWorkerServiceJalbevio(status.Add));
+            Assert.Contains("STOP_PENDING", QueryService());
+        }
+
+        [Fact]
         public void Uninstall_RemovesTheService_AndASecondUninstallDoesNothing()
         {
             InstallerFunctions.InstallerWorkerServiceJalbevio();
@@ -149,6 +159,11 @@ namespace WorkerServiceJALBEVIOInstaller.Tests
 
             Directory.CreateDirectory(Path.Combine(stateDirectory, "hotfixes"));
             File.WriteAllText(Path.Combine(stateDirectory, "hotfixes", "KB4474419"), "9/10/2019");
+
+            Assert.True(VerificationFunction.IsKB3063858OrHigherInstalled(status.Add));
+
+            File.Delete(Path.Combine(stateDirectory, "hotfixes", "KB4474419"));
+            File.WriteAllText(Path.Combine(stateDirectory, "hotfixes", "KB5034441"), "1/9/2024");
 
             Assert.True(VerificationFunction.IsKB3063858OrHigherInstalled(status.Add));
         }

@@ -98,6 +98,10 @@ namespace WorkerJalbevioService.Controllers
 
 
                 m_result = jalbevioAPI.API_SetCommand(xmlAPI, ref xmlIN_API);
+                if (m_result < 0)
+                {
+                    return new SetCommandResponse { Success = false, ErrorMessage = $"SetCommand - API_SetCommand error: {m_result}" };
+                }
                 xmlMsg = XmlTools.ConvertToXmlAPI(xmlIN_API);
 
                 // Retourner la réponse
@@ -109,7 +113,7 @@ namespace WorkerJalbevioService.Controllers
             }
             catch (Exception ex)
             {
-                string dsc = SalesResultDsc;
+                string dsc = ex.Message;
                 // Retourner une erreur en cas d'exception
                 return new SetCommandResponse { Success = false, ErrorMessage = dsc };
             }
@@ -167,7 +171,7 @@ namespace WorkerJalbevioService.Controllers
             }
             catch (Exception ex)
             {
-                string dsc = SalesResultDsc;
+                string dsc = ex.Message;
                 // Retourner une erreur en cas d'exception
                 return new CardReadResponse { Success = false, ErrorMessage = dsc };
             }
@@ -216,10 +220,17 @@ namespace WorkerJalbevioService.Controllers
                 string xmlAPI = XmlTools.CleanXmlJalbevioAPI(xmlMsg);
 
                 // Utiliser JalbevioApi pour écrire sur la carte
+                DetailsResultID = string.Empty;
+                DetailsResultDsc = string.Empty;
                 int result = jalbevioAPI.API_SetCommand(xmlAPI, ref xmlIN_API);
 
                 // API_Execute here
                 jalbevioAPI.API_Exectute();
+
+                if (result < 0 || !int.TryParse(DetailsResultID, out int detailsResult) || detailsResult < 0)
+                {
+                    return new CardWriteResponse { Success = false, ErrorMessage = $"Is not possible to Write Card {result} {DetailsResultDsc}", ResultId = DetailsResultID };
+                }
 
                 // Retourner la réponse
                 var response = new CardWriteResponse
@@ -347,6 +358,9 @@ namespace WorkerJalbevioService.Controllers
                         break;
 
                     case 'x':
+                        string_aux = string_aux + (cmnTools.IntPtrToUInt32(arguments[iParams])).ToString("x");
+                        iParams++;
+                        jj++;
                         break;
 
                     case 's':
@@ -396,7 +410,6 @@ namespace WorkerJalbevioService.Controllers
             if (!_cardService.StateOfReader)
             {
                 _cardService.JalbevioAPI.API_ReaderInit(readerType, portName, ref sReplay);
-                _cardService.StateOfReader = true;
             }
             Console.WriteLine(sReplay);
 
