@@ -18,7 +18,7 @@ namespace WorkerJalbevioService.Controllers
         static int m_LastTransactionId;
         private readonly Microsoft.Extensions.Configuration.IConfiguration _configuration; // Inject IConfiguration
         private int shiftStarted;
-        private string richTextBoxLog;
+        private string readerLog;
         static string m_DumpChip;
         static string m_DumpSN;
         static string m_DumpNetwork;
@@ -68,15 +68,10 @@ namespace WorkerJalbevioService.Controllers
                     }
                 }
 
-                msgConfig msgConfig = null;
-                msg msgAPI = null;
                 string xmlAPI = string.Empty;
                 string xmlIN_API = string.Empty;
-                int m_result = -45;
 
-                msg xmlMsg = null;
-
-                msgConfig = new msgConfig
+                msgConfig msgConfig = new msgConfig
                 {
                     app_id = request.PosId,
                     provider = request.CompanyId
@@ -84,7 +79,7 @@ namespace WorkerJalbevioService.Controllers
                 };
 
 
-                msgAPI = new msg { config = msgConfig };
+                msg msgAPI = new msg { config = msgConfig };
 
                 try
                 {
@@ -97,12 +92,12 @@ namespace WorkerJalbevioService.Controllers
 
 
 
-                m_result = jalbevioAPI.API_SetCommand(xmlAPI, ref xmlIN_API);
-                if (m_result < 0)
+                int result = jalbevioAPI.API_SetCommand(xmlAPI, ref xmlIN_API);
+                if (result < 0)
                 {
-                    return new SetCommandResponse { Success = false, ErrorMessage = $"SetCommand - API_SetCommand error: {m_result}" };
+                    return new SetCommandResponse { Success = false, ErrorMessage = $"SetCommand - API_SetCommand error: {result}" };
                 }
-                xmlMsg = XmlTools.ConvertToXmlAPI(xmlIN_API);
+                msg xmlMsg = XmlTools.ConvertToXmlAPI(xmlIN_API);
 
                 // Retourner la réponse
                 return new SetCommandResponse
@@ -113,9 +108,8 @@ namespace WorkerJalbevioService.Controllers
             }
             catch (Exception ex)
             {
-                string dsc = ex.Message;
                 // Retourner une erreur en cas d'exception
-                return new SetCommandResponse { Success = false, ErrorMessage = dsc };
+                return new SetCommandResponse { Success = false, ErrorMessage = ex.Message };
             }
         }
 
@@ -151,8 +145,7 @@ namespace WorkerJalbevioService.Controllers
                 // Vérifier si la lecture a réussi
                 if (DumpChip == "" || DumpNetwork == "" || DumpProvider == "" || DumpInfo == null)
                 {
-                    string dsc = SalesResultDsc;
-                    return new CardReadResponse { Success = false, ErrorMessage = dsc };
+                    return new CardReadResponse { Success = false, ErrorMessage = SalesResultDsc };
                 }
 
                 // Retourner les données lues
@@ -171,9 +164,8 @@ namespace WorkerJalbevioService.Controllers
             }
             catch (Exception ex)
             {
-                string dsc = ex.Message;
                 // Retourner une erreur en cas d'exception
-                return new CardReadResponse { Success = false, ErrorMessage = dsc };
+                return new CardReadResponse { Success = false, ErrorMessage = ex.Message };
             }
         }
 
@@ -233,20 +225,17 @@ namespace WorkerJalbevioService.Controllers
                 }
 
                 // Retourner la réponse
-                var response = new CardWriteResponse
+                return new CardWriteResponse
                 {
                     Success = true,
                     Dump = xmlIN_API,
                     ResultId = DetailsResultID
                 };
-
-                return response;
             }
             catch (Exception ex)
             {
-                string dsc = "Is not possible to Write Card";
                 // Retourner une erreur en cas d'exception
-                return new CardWriteResponse { Success = false, ErrorMessage = dsc + " " + ex };
+                return new CardWriteResponse { Success = false, ErrorMessage = "Is not possible to Write Card " + ex };
             }
         }
 
@@ -274,10 +263,10 @@ namespace WorkerJalbevioService.Controllers
                     // Dump Result
                     if (xmlMsg.task_complete.type == "dump" && xmlMsg.task_complete.result >= 0)
                     {
-                        richTextBoxLog += "Chip Number: " + xmlMsg.task_complete.card.chip_low.ToString() + "\n";
-                        richTextBoxLog += "Network: " + xmlMsg.task_complete.card.network_id.ToString() + "\n";
-                        richTextBoxLog += "Provider: " + xmlMsg.task_complete.card.provider.ToString() + "\n";
-                        richTextBoxLog += "Dump: " + xmlMsg.task_complete.dump.ToString() + "\n";
+                        readerLog += "Chip Number: " + xmlMsg.task_complete.card.chip_low.ToString() + "\n";
+                        readerLog += "Network: " + xmlMsg.task_complete.card.network_id.ToString() + "\n";
+                        readerLog += "Provider: " + xmlMsg.task_complete.card.provider.ToString() + "\n";
+                        readerLog += "Dump: " + xmlMsg.task_complete.dump.ToString() + "\n";
 
                         m_DumpChip = xmlMsg.task_complete.card.chip_low.ToString();
                         m_DumpSN = xmlMsg.task_complete.card.chip_low.ToString();
@@ -346,19 +335,19 @@ namespace WorkerJalbevioService.Controllers
                 switch (fmt)
                 {
                     case 'd':
-                        string_aux = string_aux + (arguments[iParams]).ToString();
+                        string_aux = string_aux + arguments[iParams].ToString();
                         iParams++;
                         jj++;
                         break;
 
                     case 'u':
-                        string_aux = string_aux + (cmnTools.IntPtrToUInt32(arguments[iParams])).ToString();
+                        string_aux = string_aux + cmnTools.IntPtrToUInt32(arguments[iParams]).ToString();
                         iParams++;
                         jj++;
                         break;
 
                     case 'x':
-                        string_aux = string_aux + (cmnTools.IntPtrToUInt32(arguments[iParams])).ToString("x");
+                        string_aux = string_aux + cmnTools.IntPtrToUInt32(arguments[iParams]).ToString("x");
                         iParams++;
                         jj++;
                         break;
@@ -370,15 +359,14 @@ namespace WorkerJalbevioService.Controllers
                         break;
                 }
             }
-            Console.WriteLine(("Error: " + string_aux + Environment.NewLine));
+            Console.WriteLine("Error: " + string_aux + Environment.NewLine);
         }
 
         private bool InitReader()
         {
-            bool result = true;
             string readerType = string.Empty;
             string portName = string.Empty;
-            string sReplay = string.Empty;
+            string sReply = string.Empty;
 
             // Our Code or Jalbevio Code
             if (_configuration["AppSettings:LoGo"] == "1")
@@ -409,18 +397,18 @@ namespace WorkerJalbevioService.Controllers
             // API_Init here
             if (!_cardService.StateOfReader)
             {
-                _cardService.JalbevioAPI.API_ReaderInit(readerType, portName, ref sReplay);
+                _cardService.JalbevioAPI.API_ReaderInit(readerType, portName, ref sReply);
             }
-            Console.WriteLine(sReplay);
+            Console.WriteLine(sReply);
 
             // Deserialize results
-            if (sReplay == "")
+            if (sReply == "")
             {
                 return false;
             }
 
             XmlSerializer serializer = new XmlSerializer(typeof(msg));
-            using (StringReader reader = new StringReader(sReplay))
+            using (StringReader reader = new StringReader(sReply))
             {
                 xmlMsg = (msg)serializer.Deserialize(reader);
                 if (xmlMsg.devices != null)
@@ -429,7 +417,7 @@ namespace WorkerJalbevioService.Controllers
                     {
                         foreach (var xmlaux in xmlMsg.devices)
                         {
-                            richTextBoxLog += "\"TYPE\": " + xmlaux.type + " - " + "\"RESULT\": " + xmlaux.result.ToString() + " - " + "\"VERSION\": " + xmlaux.version;
+                            readerLog += "\"TYPE\": " + xmlaux.type + " - " + "\"RESULT\": " + xmlaux.result.ToString() + " - " + "\"VERSION\": " + xmlaux.version;
                             SalesResultID = xmlaux.result.ToString();
                             SalesResultDsc = xmlaux.version.ToString();
                         }
@@ -439,7 +427,7 @@ namespace WorkerJalbevioService.Controllers
             
             _cardService.StateOfReader = true;
 
-            return result;
+            return true;
         }
 
     }
