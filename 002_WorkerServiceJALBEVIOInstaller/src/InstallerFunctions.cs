@@ -174,7 +174,7 @@ namespace WorkerServiceJALBEVIOInstaller
                 var startInfo = new System.Diagnostics.ProcessStartInfo
                 {
                     FileName = fullInstallerPath,
-                    Arguments = $" /norestart",
+                    Arguments = " /norestart",
                     UseShellExecute = true
                 };
                 using var process = System.Diagnostics.Process.Start(startInfo);
@@ -284,7 +284,7 @@ namespace WorkerServiceJALBEVIOInstaller
                 // the service still exists because it is stop-pending or its delete is pending,
                 // the install fails.
                 command = $"sc query \"{workerName}\"";
-                (exitCode, result) = ExecuteCmdCommandWithExiteCode(command);
+                (exitCode, result) = ExecuteCmdCommandWithExitCode(command);
                 // The service's files are copied from the WorkerServiceJALBEVIO folder beside the
                 // installer only now that the old service is stopped and deleted. A missing
                 // executable therefore leaves the machine with no service.
@@ -301,16 +301,16 @@ namespace WorkerServiceJALBEVIOInstaller
                     // sc requires the space after "binPath=", "DisplayName=" and "start=". Without
                     // it, the option is not parsed.
                     command = $"sc create \"{workerName}\" binPath= \"{workerExe}\" DisplayName= \"{workerName}\" start= auto";
-                    (exitCode, result) = ExecuteCmdCommandWithExiteCode(command);
+                    (exitCode, result) = ExecuteCmdCommandWithExitCode(command);
                     Thread.Sleep(200);
 
                     // Any exit code other than 0, 1060 or 1062 has already thrown inside
-                    // ExecuteCmdCommandWithExiteCode. This else branch is reached only for 1060 or
+                    // ExecuteCmdCommandWithExitCode. This else branch is reached only for 1060 or
                     // 1062 when the output also lacks SUCCESS.
                     if (result.Contains("SUCCESS") || exitCode == 0)
                     {
                         command = $"sc start \"{workerName}\" ";
-                        result = (ExecuteCmdCommand(command));
+                        result = ExecuteCmdCommand(command);
                     }
                     else
                     {
@@ -424,7 +424,7 @@ namespace WorkerServiceJALBEVIOInstaller
         /// Same as ExecuteCmdCommand, but also returns the exit code so callers can tell 1060 apart
         /// from a successful query.
         /// </summary>
-        public static (int exitCode, string output) ExecuteCmdCommandWithExiteCode(string command)
+        public static (int exitCode, string output) ExecuteCmdCommandWithExitCode(string command)
         {
             try
             {

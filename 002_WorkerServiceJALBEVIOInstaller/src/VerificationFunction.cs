@@ -5,7 +5,6 @@ using System.Windows.Forms;
 using System.Security.Principal;
 using Microsoft.Win32;
 using System.IO;
-using WorkerServiceJALBEVIOInstaller;
 using System.Linq;
 
 
@@ -20,7 +19,7 @@ public static class VerificationFunction
     /// Only "64-bit" and "32-bit" are recognised; any other value, including null, falls straight
     /// through to false without touching the registry.
     /// </summary>
-    public static bool IsVisualCppRedist2019Installed(string architeture, Action<string> updateStatus = null)
+    public static bool IsVisualCppRedist2019Installed(string architecture, Action<string> updateStatus = null)
     {
         try
         {
@@ -29,7 +28,7 @@ public static class VerificationFunction
             {
                 updateStatus("A verificar a Instalação do Visual C++ Redistributable 2015-2019");
             }
-            if (architeture == "64-bit")
+            if (architecture == "64-bit")
             {
                 // The x64 runtime is looked up under the WOW6432Node view; if the key is absent
                 // there, this branch has no second path to try.
@@ -62,7 +61,7 @@ public static class VerificationFunction
                     }
                 }
             }
-            else if (architeture == "32-bit")
+            else if (architecture == "32-bit")
             {
                 // Verifica a chave do registro para o Visual C++ Redistributable 2015-2019 (x86)
                 string registryKeyPath86 = @"SOFTWARE\WOW6432Node\Microsoft\VisualStudio\14.0\VC\Runtimes\x86";
@@ -132,7 +131,7 @@ public static class VerificationFunction
     /// True if "dotnet --list-runtimes" lists an 8.x AspNetCore runtime, or if the Program Files
     /// folder holds one; the folder is the fallback when dotnet is not on PATH.
     /// </summary>
-    public static bool IsAspNetCoreRuntimeInstalled(string architeture, Action<string> updateStatus = null)
+    public static bool IsAspNetCoreRuntimeInstalled(string architecture, Action<string> updateStatus = null)
     {
             try
             {
@@ -143,7 +142,7 @@ public static class VerificationFunction
                 // Inicia o processo
                 ProcessStartInfo startInfo = new ProcessStartInfo
                 {
-                    FileName = $"cmd.exe",
+                    FileName = "cmd.exe",
                     Arguments = "/C dotnet --list-runtimes",
                     RedirectStandardOutput = true,
                     UseShellExecute = false,
@@ -162,7 +161,7 @@ public static class VerificationFunction
                     process.WaitForExit();
 
                     // Verifica se o runtime está instalado
-                    if (output.Contains("Microsoft.AspNetCore.App 8.") || IsAspNetCoreRuntimeInstalledFolder(architeture))
+                    if (output.Contains("Microsoft.AspNetCore.App 8.") || IsAspNetCoreRuntimeInstalledFolder(architecture))
                     {
                         return true;
                     }
@@ -173,7 +172,7 @@ public static class VerificationFunction
             catch (Exception ex)
             {
                 // Se deu algum erro a usar o dotnet
-                if (IsAspNetCoreRuntimeInstalledFolder(architeture))
+                if (IsAspNetCoreRuntimeInstalledFolder(architecture))
                 {
                     return true;
                 }
@@ -187,7 +186,7 @@ public static class VerificationFunction
     /// The architecture argument is unused; only the Program Files folder of the current process is
     /// searched.
     /// </summary>
-    private static bool IsAspNetCoreRuntimeInstalledFolder(string architeture)
+    private static bool IsAspNetCoreRuntimeInstalledFolder(string architecture)
     {
             try
             {
@@ -219,7 +218,7 @@ public static class VerificationFunction
     /// Same two-step check as the AspNetCore one, but for the Microsoft.WindowsDesktop.App runtime
     /// family.
     /// </summary>
-    public static bool IsAspNetDesktopRuntimeInstalled(string architeture, Action<string> updateStatus = null)
+    public static bool IsAspNetDesktopRuntimeInstalled(string architecture, Action<string> updateStatus = null)
     {
             try
             {
@@ -230,7 +229,7 @@ public static class VerificationFunction
                 // Inicia o processo
                 ProcessStartInfo startInfo = new ProcessStartInfo
                 {
-                    FileName = $"cmd.exe",
+                    FileName = "cmd.exe",
                     Arguments = "/C dotnet --list-runtimes",
                     RedirectStandardOutput = true,
                     UseShellExecute = false,
@@ -245,7 +244,7 @@ public static class VerificationFunction
                     process.WaitForExit();
 
                     // Verifica se o runtime está instalado
-                    if (output.Contains("Microsoft.WindowsDesktop.App 8.") || IsAspNetDesktopRuntimeInstalledFolder(architeture))
+                    if (output.Contains("Microsoft.WindowsDesktop.App 8.") || IsAspNetDesktopRuntimeInstalledFolder(architecture))
                     {
                         return true;
                     }
@@ -256,7 +255,7 @@ public static class VerificationFunction
             catch (Exception ex)
             {
                 // Se deu algum erro a usar o dotnet
-                if (IsAspNetDesktopRuntimeInstalledFolder(architeture))
+                if (IsAspNetDesktopRuntimeInstalledFolder(architecture))
                 {
                     return true;
                 }
@@ -268,7 +267,7 @@ public static class VerificationFunction
 
     }
 
-    private static bool IsAspNetDesktopRuntimeInstalledFolder(string architeture)
+    private static bool IsAspNetDesktopRuntimeInstalledFolder(string architecture)
     {
             try
             {
@@ -296,7 +295,7 @@ public static class VerificationFunction
     /// Checks Microsoft.NETCore.App 8.x; unlike the two checks above, the error dialog is shown
     /// before the folder fallback is tried.
     /// </summary>
-    public static bool IsNetCoreRuntimeInstalled(string architeture, Action<string> updateStatus = null)
+    public static bool IsNetCoreRuntimeInstalled(string architecture, Action<string> updateStatus = null)
     {
             try
             {
@@ -307,8 +306,8 @@ public static class VerificationFunction
                 // Inicia o processo
                 ProcessStartInfo startInfo = new ProcessStartInfo
                 {
-                    FileName = $"cmd.exe",
-                    Arguments = $"/C dotnet --list-runtimes",
+                    FileName = "cmd.exe",
+                    Arguments = "/C dotnet --list-runtimes",
                     RedirectStandardOutput = true,
                     UseShellExecute = false,
                     CreateNoWindow = true
@@ -322,7 +321,7 @@ public static class VerificationFunction
                     process.WaitForExit();
 
                     // Verifica se o runtime está instalado
-                    if (output.Contains("Microsoft.NETCore.App 8.") || IsNetCoreRuntimeInstalledFolder(architeture, updateStatus))
+                    if (output.Contains("Microsoft.NETCore.App 8.") || IsNetCoreRuntimeInstalledFolder(architecture, updateStatus))
                     {
                         return true;
                     }
@@ -335,7 +334,7 @@ public static class VerificationFunction
                 // Se deu algum erro a usar o dotnet
                 MessageBox.Show("Erro ao verificar o ASP.NET Core Runtime via CMD: " + ex.Message);
                 // A true result here still follows an error dialog that has already been shown.
-                if (IsNetCoreRuntimeInstalledFolder(architeture, updateStatus))
+                if (IsNetCoreRuntimeInstalledFolder(architecture, updateStatus))
                 {
                     return true;
                 }
@@ -348,7 +347,7 @@ public static class VerificationFunction
     /// Also reports the resolved Program Files path through updateStatus, which shows which
     /// directory was searched.
     /// </summary>
-    private static bool IsNetCoreRuntimeInstalledFolder(string architeture, Action<string> updateStatus)
+    private static bool IsNetCoreRuntimeInstalledFolder(string architecture, Action<string> updateStatus)
     {
             try
             {
@@ -383,9 +382,7 @@ public static class VerificationFunction
     {
         try
         {
-            // GoToCMD records whether the driver was found; it is the return value, not a signal
-            // to go to cmd.
-            bool GoToCMD = false;
+            bool driverFound = false;
             if (updateStatus != null)
             {
                 updateStatus("A verificar a Instalação do driver LoGO");
@@ -416,12 +413,12 @@ public static class VerificationFunction
                     {
                         updateStatus("Serviço do driver encontrado.");
                     }
-                    GoToCMD = true;
+                    driverFound = true;
                 }
             }
             // Older pnputil builds do not accept /enum-drivers and print usage text instead, so
             // the "-e" form is the fallback.
-            if (!GoToCMD)
+            if (!driverFound)
             {
                 ProcessStartInfo startInfoCMD = new ProcessStartInfo
                 {
@@ -447,12 +444,12 @@ public static class VerificationFunction
                         {
                             updateStatus("Serviço do driver encontrado.");
                         }
-                        GoToCMD = true;
+                        driverFound = true;
                     }
                 }
             }
 
-            return GoToCMD;
+            return driverFound;
         }
         catch (Exception ex)
         {
